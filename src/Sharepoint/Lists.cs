@@ -1,0 +1,37 @@
+using System;
+using System.Xml;
+using System.Web.Services;
+using System.Web.Services.Protocols;
+
+namespace SharepointExplorer.Sharepoint
+{
+	/// <summary>
+	/// Client of the site's lists web service, _vti_bin/lists.asmx (SOAP 1.1, document/literal).
+	/// </summary>
+	[WebServiceBinding(Name="ListsSoap", Namespace="http://schemas.microsoft.com/sharepoint/soap/")]
+	public class Lists : SoapHttpClientProtocol
+	{
+		[SoapDocumentMethod("http://schemas.microsoft.com/sharepoint/soap/GetListCollection", RequestNamespace="http://schemas.microsoft.com/sharepoint/soap/", ResponseNamespace="http://schemas.microsoft.com/sharepoint/soap/")]
+		public XmlNode GetListCollection()
+		{
+			return (XmlNode)Invoke("GetListCollection", new object[0])[0];
+		}
+
+		// BeginGetListItems finds its SOAP description through this method.
+		[SoapDocumentMethod("http://schemas.microsoft.com/sharepoint/soap/GetListItems", RequestNamespace="http://schemas.microsoft.com/sharepoint/soap/", ResponseNamespace="http://schemas.microsoft.com/sharepoint/soap/")]
+		public XmlNode GetListItems(string listName, string viewName, XmlNode query, XmlNode viewFields, string rowLimit, XmlNode queryOptions)
+		{
+			return (XmlNode)Invoke("GetListItems", new object[] {listName, viewName, query, viewFields, rowLimit, queryOptions})[0];
+		}
+
+		public IAsyncResult BeginGetListItems(string listName, string viewName, XmlNode query, XmlNode viewFields, string rowLimit, XmlNode queryOptions, AsyncCallback callback, object asyncState)
+		{
+			return BeginInvoke("GetListItems", new object[] {listName, viewName, query, viewFields, rowLimit, queryOptions}, callback, asyncState);
+		}
+
+		public XmlNode EndGetListItems(IAsyncResult asyncResult)
+		{
+			return (XmlNode)EndInvoke(asyncResult)[0];
+		}
+	}
+}
