@@ -8,17 +8,19 @@ namespace SharepointExplorer.Sharepoint
 	/// <summary>
 	/// Client of the site's lists web service, _vti_bin/lists.asmx (SOAP 1.1, document/literal).
 	/// </summary>
-	[WebServiceBinding(Name="ListsSoap", Namespace="http://schemas.microsoft.com/sharepoint/soap/")]
+	[WebServiceBinding(Name="ListsSoap", Namespace=Soap)]
 	public class Lists : SoapHttpClientProtocol
 	{
-		[SoapDocumentMethod("http://schemas.microsoft.com/sharepoint/soap/GetListCollection", RequestNamespace="http://schemas.microsoft.com/sharepoint/soap/", ResponseNamespace="http://schemas.microsoft.com/sharepoint/soap/")]
+		const string Soap = "http://schemas.microsoft.com/sharepoint/soap/";
+
+		[SoapDocumentMethod(Soap + "GetListCollection", RequestNamespace=Soap, ResponseNamespace=Soap)]
 		public XmlNode GetListCollection()
 		{
 			return (XmlNode)Invoke("GetListCollection", new object[0])[0];
 		}
 
 		// BeginGetListItems finds its SOAP description through this method.
-		[SoapDocumentMethod("http://schemas.microsoft.com/sharepoint/soap/GetListItems", RequestNamespace="http://schemas.microsoft.com/sharepoint/soap/", ResponseNamespace="http://schemas.microsoft.com/sharepoint/soap/")]
+		[SoapDocumentMethod(Soap + "GetListItems", RequestNamespace=Soap, ResponseNamespace=Soap)]
 		public XmlNode GetListItems(string listName, string viewName, XmlNode query, XmlNode viewFields, string rowLimit, XmlNode queryOptions)
 		{
 			return (XmlNode)Invoke("GetListItems", new object[] {listName, viewName, query, viewFields, rowLimit, queryOptions})[0];
