@@ -115,7 +115,8 @@ namespace SharepointExplorer.Tests
 				item.Selected = false;
 			}
 			Wait(() => File.Exists(log) && File.ReadAllLines(log).Length == 2);
-			Assert.Equal(new[] { "winword.exe http://localhost/Docs/a b.doc", "excel.exe http://localhost/Docs/c.xls" }, File.ReadAllLines(log));
+			// The two programs run side by side, so their lines may come in either order.
+			Assert.Equal(new[] { "excel.exe http://localhost/Docs/c.xls", "winword.exe http://localhost/Docs/a b.doc" }, File.ReadAllLines(log).OrderBy(line => line));
 		}
 
 		[Fact]
