@@ -3,6 +3,7 @@ using System.Xml;
 using System.Windows.Forms;
 using System.Web.Services.Protocols;
 using System.Diagnostics;
+using System.Net;
 
 namespace SharepointExplorer
 {
@@ -217,8 +218,11 @@ namespace SharepointExplorer
 				// the folder path goes in the query options and the row limit is 500.
 				_Result = ListService.BeginGetListItems(getDocumentLibraryNode(tn).Tag.ToString(), null, null, null, "500", xmlDoc, new AsyncCallback(GotListItems),tn) as WebClientAsyncResult;
 			}
-			catch
+			catch(Exception ex)
 			{
+				MessageBox.Show(this,ex.Message);
+				Console.WriteLine(ex.Message);
+				Console.WriteLine(ex.StackTrace);
 			}
 		}
 
@@ -263,10 +267,23 @@ namespace SharepointExplorer
 		{
 			TreeNode tn = result.AsyncState as TreeNode;
 
-			XmlNode items = ListService.EndGetListItems(result);
-			// The callback runs on a worker thread, so the tree and list are only touched after
-			// marshalling back to the UI thread.
-			BeginInvoke(new RefreshNodes(endPopulateSubNodes),new object[] {tn,items});
+			try
+			{
+				XmlNode items = ListService.EndGetListItems(result);
+				// The callback runs on a worker thread, so the tree and list are only touched after
+				// marshalling back to the UI thread.
+				BeginInvoke(new RefreshNodes(endPopulateSubNodes),new object[] {tn,items});
+			}
+			catch(Exception ex)
+			{
+				// A request aborted for a newer selection ends quietly; other failures are shown.
+				if (!(ex is WebException && ((WebException)ex).Status == WebExceptionStatus.RequestCanceled))
+				{
+					BeginInvoke(new MethodInvoker(delegate { MessageBox.Show(this,ex.Message); }));
+				}
+				Console.WriteLine(ex.Message);
+				Console.WriteLine(ex.StackTrace);
+			}
 		}
 
 		private TreeNode getDocumentLibraryNode(TreeNode tn)
@@ -300,9 +317,9 @@ namespace SharepointExplorer
             //determine the appurl from the site uri
 			Uri siteUri = new Uri(_Site);
 
-			// The file tag is relative to the host, so the link is rebuilt from the host alone,
-			// always over http, and quoted for paths with spaces.
-			string fileurl = "\"" + "http://" + siteUri.Host + "/" + lvFiles.SelectedItems[0].Tag + "\"";
+			// The file tag is relative to the host, so the link is rebuilt from the site's scheme,
+			// host and port, and quoted for paths with spaces.
+			string fileurl = "\"" + siteUri.GetLeftPart(UriPartial.Authority) + "/" + lvFiles.SelectedItems[0].Tag + "\"";
 			if (lvFiles.SelectedItems[0].Text.EndsWith(".doc"))
 				Process.Start("winword.exe",fileurl);
 			else if (lvFiles.SelectedItems[0].Text.EndsWith(".xls"))

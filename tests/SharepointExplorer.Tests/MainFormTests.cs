@@ -17,6 +17,8 @@ namespace SharepointExplorer.Tests
 		static readonly string Root = Path.Combine(Path.GetTempPath(), "SharepointExplorer.Tests"), Site = Path.Combine(Root, "site");
 		static readonly int Port = FreePort();
 		readonly MainForm form = new MainForm();
+		readonly System.Windows.Forms.Timer closer = new System.Windows.Forms.Timer { Interval = 50 };
+		int messages;
 
 		static MainFormTests()
 		{
@@ -41,10 +43,21 @@ namespace SharepointExplorer.Tests
 		public MainFormTests()
 		{
 			form.Show();
+			// Counts and closes the message boxes that the form shows.
+			closer.Tick += delegate
+			{
+				foreach (Form message in Application.OpenForms.Cast<Form>().Where(open => open != form).ToArray())
+				{
+					messages++;
+					message.Close();
+				}
+			};
+			closer.Start();
 		}
 
 		public void Dispose()
 		{
+			closer.Dispose();
 			form.Dispose();
 		}
 
@@ -93,6 +106,17 @@ namespace SharepointExplorer.Tests
 			Select(sub, "d.txt");
 			Select(library, "a b.doc", "c.xls");
 			Assert.Single(library.Nodes);
+			// Choosing another node while a fetch is pending cancels that fetch without a message.
+			Find<TreeView>("tvFolders").SelectedNode = sub;
+			Select(library, "a b.doc", "c.xls");
+			// A fetch that fails shows its message, and the program goes on.
+			string folder = Path.Combine(Site, "Docs", "Sub");
+			Directory.Move(folder, folder + ".gone");
+			Find<TreeView>("tvFolders").SelectedNode = sub;
+			Wait(() => messages > 0);
+			Directory.Move(folder + ".gone", folder);
+			Select(library, "a b.doc", "c.xls");
+			Assert.Equal(1, messages);
 		}
 
 		[Fact]
@@ -116,7 +140,7 @@ namespace SharepointExplorer.Tests
 			}
 			Wait(() => File.Exists(log) && File.ReadAllLines(log).Length == 2);
 			// The two programs run side by side, so their lines may come in either order.
-			Assert.Equal(new[] { "excel.exe http://localhost/Docs/c.xls", "winword.exe http://localhost/Docs/a b.doc" }, File.ReadAllLines(log).OrderBy(line => line));
+			Assert.Equal(new[] { "excel.exe http://localhost:" + Port + "/Docs/c.xls", "winword.exe http://localhost:" + Port + "/Docs/a b.doc" }, File.ReadAllLines(log).OrderBy(line => line));
 		}
 
 		[Fact]
