@@ -28,7 +28,8 @@ namespace SharepointStub
 			HttpListener listener = new HttpListener();
 			listener.Prefixes.Add("http://+:" + port + "/");
 			listener.Start();
-			new Thread(() => { while (listener.IsListening) Handle(root, listener.GetContext()); }) { IsBackground = true }.Start();
+			// Each request gets its own thread, so one that a client aborts mid-send holds up no other.
+			new Thread(() => { while (listener.IsListening) { HttpListenerContext ctx = listener.GetContext(); ThreadPool.QueueUserWorkItem(state => Handle(root, ctx)); } }) { IsBackground = true }.Start();
 			return listener;
 		}
 

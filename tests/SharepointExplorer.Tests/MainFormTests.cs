@@ -108,14 +108,17 @@ namespace SharepointExplorer.Tests
 			Assert.Single(library.Nodes);
 			// Choosing another node while a fetch is pending cancels that fetch without a message.
 			Find<TreeView>("tvFolders").SelectedNode = sub;
-			Select(library, "a b.doc", "c.xls");
+			Find<TreeView>("tvFolders").SelectedNode = library;
+			Select(sub, "d.txt");
 			// A fetch that fails shows its message, and the program goes on.
+			Select(library, "a b.doc", "c.xls");
 			string folder = Path.Combine(Site, "Docs", "Sub");
 			Directory.Move(folder, folder + ".gone");
 			Find<TreeView>("tvFolders").SelectedNode = sub;
 			Wait(() => messages > 0);
 			Directory.Move(folder + ".gone", folder);
-			Select(library, "a b.doc", "c.xls");
+			Find<TreeView>("tvFolders").SelectedNode = library;
+			Select(sub, "d.txt");
 			Assert.Equal(1, messages);
 		}
 
