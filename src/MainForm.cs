@@ -211,7 +211,7 @@ namespace SharepointExplorer
 				{
 					xmlDoc = new XmlDocument();
 					xmlDoc.LoadXml("<QueryOptions>" +
-						"	<Folder>/" + tn.Tag.ToString() + "</Folder></QueryOptions>");
+						"	<Folder>/" + System.Security.SecurityElement.Escape(tn.Tag.ToString()) + "</Folder></QueryOptions>");
 				}
 
 				// The library node's title always names the list, even when a subfolder is chosen;

@@ -23,10 +23,10 @@ namespace SharepointExplorer.Tests
 		static MainFormTests()
 		{
 			if (Directory.Exists(Root)) Directory.Delete(Root, true);
-			Directory.CreateDirectory(Path.Combine(Site, "Docs", "Sub"));
+			Directory.CreateDirectory(Path.Combine(Site, "Docs", "R&D"));
 			File.WriteAllText(Path.Combine(Site, "Docs", "a b.doc"), "a");
 			File.WriteAllText(Path.Combine(Site, "Docs", "c.xls"), "c");
-			File.WriteAllText(Path.Combine(Site, "Docs", "Sub", "d.txt"), "d");
+			File.WriteAllText(Path.Combine(Site, "Docs", "R&D", "d.txt"), "d");
 			File.WriteAllText(Path.Combine(Site, "Tasks"), "task");
 			SharepointStub.Program.Start(Site, Port);
 		}
@@ -102,7 +102,7 @@ namespace SharepointExplorer.Tests
 			TreeNode library = Go()[0];
 			Select(library, "a b.doc", "c.xls");
 			TreeNode sub = Assert.Single(library.Nodes.Cast<TreeNode>());
-			Assert.Equal("Docs/Sub", sub.Tag);
+			Assert.Equal("Docs/R&D", sub.Tag);
 			Select(sub, "d.txt");
 			Select(library, "a b.doc", "c.xls");
 			Assert.Single(library.Nodes);
@@ -112,7 +112,7 @@ namespace SharepointExplorer.Tests
 			Select(sub, "d.txt");
 			// A fetch that fails shows its message, and the program goes on.
 			Select(library, "a b.doc", "c.xls");
-			string folder = Path.Combine(Site, "Docs", "Sub");
+			string folder = Path.Combine(Site, "Docs", "R&D");
 			Directory.Move(folder, folder + ".gone");
 			Find<TreeView>("tvFolders").SelectedNode = sub;
 			Wait(() => messages > 0);
