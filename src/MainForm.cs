@@ -329,7 +329,7 @@ namespace SharepointExplorer
 		}
 
 
-		#region Pabulum
+		#region List Service
 		protected Sharepoint.Lists ListService
 		{
 			get
